@@ -262,7 +262,6 @@ namespace evrelia.Logic.Beschattungsautomatik.Tests
             Execute();
             AssertOutputs(100, 100, false, "Zeitschließen");
             _node.Zeitschliessen.Value = false;
-            _node.ZwangFahren.Value = 0;
             Execute();
             AssertOutputs(100, 100, false, "Dämmerung");
             _node.Daemmerung.Value = false;
