@@ -188,6 +188,7 @@ namespace evrelia.Logic.Beschattungsautomatik.Tests
         [InlineData("Nachführung", 45, 0, 50)]
         [InlineData("Nachführung", 20, 10, 89.4)]
         [InlineData("Nachführung", 20, 30, 100)]
+        [InlineData("Nachführung", 45, 10, 60)]
         [InlineData("Fest", 20, 10, 30)]
         public void SlatFollowsSunOrFixedValue(string modus, double hoehe, double offset, double lamelle)
         {

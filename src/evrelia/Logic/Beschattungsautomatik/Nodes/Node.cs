@@ -666,7 +666,8 @@ namespace evrelia.Logic.Beschattungsautomatik.Nodes
             if (ratio >= 1.0) ratio = 0.999;
             double phi = Math.Asin(ratio);
             // Above this elevation the slats block the sun even when horizontal, so the minimum
-            // position is returned. For 72 mm spacing and 80 mm width, atan(0.9) gives about 42°.
+            // position plus the offset, clamped and rounded as below, is returned. For 72 mm
+            // spacing and 80 mm width, atan(0.9) gives about 42°.
             double cutoffDeg = Math.Atan(ratio) * (180.0 / Math.PI);
 
             // A negative sun elevation is treated as 0, so the slats stay at the low-sun maximum
@@ -674,7 +675,7 @@ namespace evrelia.Logic.Beschattungsautomatik.Nodes
             double elevation = Math.Max(0, hoehe);
             if (elevation >= cutoffDeg)
             {
-                return lamMin;
+                return Math.Round(Math.Max(0, Math.Min(100, lamMin + (LamellenOffset.HasValue ? LamellenOffset.Value : 0))), 1);
             }
 
             double betaGegen = elevation * (Math.PI / 180.0);
