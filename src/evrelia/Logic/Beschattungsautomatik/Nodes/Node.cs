@@ -700,7 +700,7 @@ namespace evrelia.Logic.Beschattungsautomatik.Nodes
             return Math.Round(Math.Max(0, Math.Min(100, percent)), 1);
         }
 
-        private void SetOutputs(double fahr, double lamelle, bool beschattung, string zustaendId)
+        private void SetOutputs(double fahr, double lamelle, bool beschattung, string zustandText)
         {
             double zyklus = ZyklischesSenden.HasValue ? ZyklischesSenden.Value : 0;
             double schwelle = Sendeschwelle.HasValue ? Sendeschwelle.Value : 2;
@@ -735,7 +735,7 @@ namespace evrelia.Logic.Beschattungsautomatik.Nodes
 
             // The state text is updated on every call, even when the position outputs are held
             // back by the threshold.
-            ZustandText.Value = zustaendId;
+            ZustandText.Value = zustandText;
         }
 
         private void UpdateDiagnosis(double hoehe, double richtung, double lux, bool freigAus, bool freigIn, bool sperre, bool zwang, bool zeitschliessen, bool daemmerung)
