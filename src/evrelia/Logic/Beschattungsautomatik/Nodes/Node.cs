@@ -470,7 +470,7 @@ namespace evrelia.Logic.Beschattungsautomatik.Nodes
 
             // Forced control sends the configured positions as they are, with no clamping and with
             // the shading flag off.
-            if (Zwangsfuehrung.HasValue && Zwangsfuehrung.Value)
+            if (zwang)
             {
                 double f = ZwangFahren.HasValue ? ZwangFahren.Value : 0;
                 double l = ZwangLamelle.HasValue ? ZwangLamelle.Value : 0;
