@@ -657,6 +657,7 @@ namespace evrelia.Logic.Beschattungsautomatik.Nodes
             double lamMax = LamelleMax.HasValue ? LamelleMax.Value : 100;
             double breite = Lamellenbreite.HasValue ? Lamellenbreite.Value : 80;
             double abstand = Lamellenabstand.HasValue ? Lamellenabstand.Value : 72;
+            double offset = LamellenOffset.HasValue ? LamellenOffset.Value : 0;
 
             // The geometry works on the spacing-to-width ratio. The default of 0.9 is used when
             // the width is zero or negative, so the division never runs with a zero width.
@@ -675,7 +676,7 @@ namespace evrelia.Logic.Beschattungsautomatik.Nodes
             double elevation = Math.Max(0, hoehe);
             if (elevation >= cutoffDeg)
             {
-                return Math.Round(Math.Max(0, Math.Min(100, lamMin + (LamellenOffset.HasValue ? LamellenOffset.Value : 0))), 1);
+                return Math.Round(Math.Max(0, Math.Min(100, lamMin + offset)), 1);
             }
 
             double betaGegen = elevation * (Math.PI / 180.0);
@@ -695,7 +696,6 @@ namespace evrelia.Logic.Beschattungsautomatik.Nodes
 
             // The offset is added after interpolation, and the sum is clamped to 0..100 and
             // rounded to one decimal. In the fixed-slat branch above, the offset is not applied.
-            double offset = LamellenOffset.HasValue ? LamellenOffset.Value : 0;
             percent += offset;
             return Math.Round(Math.Max(0, Math.Min(100, percent)), 1);
         }
